@@ -7,7 +7,7 @@ namespace FendaVia.Em2s.TimeSeries.Sql
     /// <summary>
     /// Represents a SQL table that holds information about the history of time series data samples.
     /// </summary>
-    internal class HistoryDataSampleSqlTableDescription
+    public partial class HistoryDataSampleSqlTableDescription
     {
         /// <summary>
         /// An instance that represents a data sample that holds byte array values.

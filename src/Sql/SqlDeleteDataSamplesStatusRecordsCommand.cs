@@ -35,7 +35,7 @@ internal sealed class SqlDeleteDataSamplesStatusRecordsCommand : IDisposable
     /// <summary>
     /// The stored procedure name comes from the table; table is not checked for null here.
     /// </summary>
-    public static SqlDeleteDataSamplesStatusRecordsCommand Build(DbConnection connection, SqlDataSampleTableDescription table, int instanceId, DataSamplesStatusRecordsDeletionCriteria criteria, DateTime newUpdatedTime, DateTime? forecastTime)
+    public static SqlDeleteDataSamplesStatusRecordsCommand Build(DbConnection connection, SqlDataSampleTableDescription table, int instanceId, DataSamplesStatusRecordsDeletionCriteria criteria, DateTime newUpdatedTime, DateTime? forecastTime = null)
     {
         ValidationHelper.IsNotNull(connection, nameof(connection));
         ValidationHelper.IsValidId(instanceId, nameof(instanceId));

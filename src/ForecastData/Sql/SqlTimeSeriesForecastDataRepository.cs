@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using FendaVia.Em2s.Data.Sql;
 using FendaVia.Em2s.Diagnostics;
-using FendaVia.Em2s.TimeSeries.Context.Sql;
 using FendaVia.Em2s.TimeSeries.DataSamples;
 using FendaVia.Em2s.TimeSeries.Sql;
 
