@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("FendaVia.Em2s.TimeSeries.Sql")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+587e553f06a21ca64b6fa26fc5a9df6e5ac34f5f")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+8f57d77640ec34c2f0e218583f39cc7153c9d4a2")]
 [assembly: System.Reflection.AssemblyProductAttribute("FendaVia.Em2s.TimeSeries.Sql")]
 [assembly: System.Reflection.AssemblyTitleAttribute("FendaVia.Em2s.TimeSeries.Sql")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
