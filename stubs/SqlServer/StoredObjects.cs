@@ -143,6 +143,7 @@ internal static class StoredObjects
             string column = words[index++].Text.ToLowerInvariant();
             string type = TSqlTranslator.TranslateType(words, ref index);
             columns.Add((column, type));
+            index++;
             int depth = 0;
             while (index < words.Count && !(depth == 0 && (words[index].IsPunct(",") || words[index].IsPunct(")"))))
             {

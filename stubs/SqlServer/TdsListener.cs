@@ -453,7 +453,7 @@ internal sealed class TdsSession
                 }
 
                 this.rowCount = rows;
-                writer.Done(doneToken, TdsWriter.DoneMore | TdsWriter.DoneCount, rows);
+                writer.Done(doneToken, TdsWriter.DoneMore | TdsWriter.DoneCount, rows, select: true);
             }
             else
             {

@@ -287,11 +287,12 @@ internal sealed class TdsWriter
         this.Bytes([16, 0, 0, 1]);
     }
 
-    public void Done(byte token, ushort status, long rowCount)
+    /// <summary>Writes a DONE token; <paramref name="select"/> tells SqlClient to leave the count out of the rows affected.</summary>
+    public void Done(byte token, ushort status, long rowCount, bool select = false)
     {
         this.Byte(token);
         this.UShort(status);
-        this.UShort(0xC1);
+        this.UShort(select ? 0xC1 : 0xC5);
         this.UInt((uint)rowCount);
         this.UInt((uint)(rowCount >> 32));
     }

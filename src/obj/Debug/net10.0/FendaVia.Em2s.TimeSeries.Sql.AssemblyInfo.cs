@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("FendaVia.Em2s.TimeSeries.Sql")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+8f57d77640ec34c2f0e218583f39cc7153c9d4a2")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+b77055005fdb4d05de2104bf9ae54b17d87679d9")]
 [assembly: System.Reflection.AssemblyProductAttribute("FendaVia.Em2s.TimeSeries.Sql")]
 [assembly: System.Reflection.AssemblyTitleAttribute("FendaVia.Em2s.TimeSeries.Sql")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
