@@ -282,10 +282,10 @@ internal sealed class TdsSession
                         continue;
                     }
 
-                    int given2 = values.FindIndex(v => v.Name.Equals(parameter.Name, StringComparison.OrdinalIgnoreCase));
-                    if (given2 >= 0)
+                    int supplied = values.FindIndex(v => v.Name.Equals(parameter.Name, StringComparison.OrdinalIgnoreCase));
+                    if (supplied >= 0)
                     {
-                        variables[parameter.Name] = (values[given2].Value, values[given2].Type.PostgresType);
+                        variables[parameter.Name] = (values[supplied].Value, values[supplied].Type.PostgresType);
                     }
                     else if (parameter.HasDefault)
                     {
@@ -415,11 +415,6 @@ internal sealed class TdsSession
             if (translated is null)
             {
                 continue;
-            }
-
-            if (Environment.GetEnvironmentVariable("SQLSERVER_STANDIN_TRACE") is not null)
-            {
-                File.AppendAllText(Environment.GetEnvironmentVariable("SQLSERVER_STANDIN_TRACE")!, translated.Sql + Environment.NewLine);
             }
 
             await using var command = new NpgsqlCommand(translated.Sql, this.Postgres);

@@ -87,7 +87,7 @@ internal sealed class TdsReader
 
     public string BVarChar() => this.Unicode(this.Byte());
 
-    /// <summary>Skips the ALL_HEADERS of a request and returns its transaction descriptor.</summary>
+    /// <summary>Skips the ALL_HEADERS of a request.</summary>
     public void SkipAllHeaders()
     {
         int start = this.Position;
