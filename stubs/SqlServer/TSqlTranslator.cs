@@ -331,12 +331,6 @@ internal static class TSqlTranslator
             return string.Empty;
         }
 
-        if (token.Is("GETUTCDATE") && next is not null && next.IsPunct("("))
-        {
-            i += 2;
-            return "(now() AT TIME ZONE 'utc')";
-        }
-
         return TranslateType(tokens, ref i);
     }
 

@@ -30,11 +30,9 @@ internal sealed record TdsType(byte Code, int Length, byte Scale)
     /// <summary>Gets the PostgreSQL type of the values.</summary>
     public NpgsqlDbType PostgresType => this.Code switch
     {
-        IntN or 0x38 => this.Length switch { 8 => NpgsqlDbType.Bigint, 4 => NpgsqlDbType.Integer, _ => NpgsqlDbType.Smallint },
-        0x30 or 0x34 => NpgsqlDbType.Smallint,
-        0x7F => NpgsqlDbType.Bigint,
-        BitN or 0x32 => NpgsqlDbType.Boolean,
-        FloatN or 0x3E => NpgsqlDbType.Double,
+        IntN => this.Length switch { 8 => NpgsqlDbType.Bigint, 4 => NpgsqlDbType.Integer, _ => NpgsqlDbType.Smallint },
+        BitN => NpgsqlDbType.Boolean,
+        FloatN => NpgsqlDbType.Double,
         GuidN => NpgsqlDbType.Uuid,
         DateTime2N => NpgsqlDbType.Timestamp,
         VarBinary or Binary => NpgsqlDbType.Bytea,
@@ -100,12 +98,6 @@ internal sealed class TdsReader
         byte code = this.Byte();
         switch (code)
         {
-            case 0x30: return new TdsType(code, 1, 0);
-            case 0x32: return new TdsType(code, 1, 0);
-            case 0x34: return new TdsType(code, 2, 0);
-            case 0x38: return new TdsType(code, 4, 0);
-            case 0x3E: return new TdsType(code, 8, 0);
-            case 0x7F: return new TdsType(code, 8, 0);
             case TdsType.IntN or TdsType.BitN or TdsType.FloatN or TdsType.GuidN:
                 return new TdsType(code, this.Byte(), 0);
             case TdsType.DateTime2N:
@@ -129,26 +121,15 @@ internal sealed class TdsReader
     /// <summary>Reads a value of <paramref name="type"/>; a database null gives null.</summary>
     public object? Value(TdsType type)
     {
-        switch (type.Code)
-        {
-            case 0x30: return (short)this.Byte();
-            case 0x32: return this.Byte() != 0;
-            case 0x34: return (short)this.UShort();
-            case 0x38: return (int)this.UInt();
-            case 0x3E: return BitConverter.ToDouble(this.Bytes(8));
-            case 0x7F: return BitConverter.ToInt64(this.Bytes(8));
-        }
-
         if (type.IsPlp)
         {
             byte[]? plp = this.Plp();
             return plp is null ? null : Decode(type, plp);
         }
 
-        int length = type.Code is TdsType.NVarChar or TdsType.VarChar or TdsType.NChar or TdsType.Char or TdsType.VarBinary or TdsType.Binary
-            ? this.UShort()
-            : this.Byte();
-        if (length == 0xFFFF || (length == 0 && type.Code is not (TdsType.NVarChar or TdsType.VarChar or TdsType.NChar or TdsType.Char or TdsType.VarBinary or TdsType.Binary)))
+        bool hasShortLength = type.Code is TdsType.NVarChar or TdsType.VarChar or TdsType.NChar or TdsType.Char or TdsType.VarBinary or TdsType.Binary;
+        int length = hasShortLength ? this.UShort() : this.Byte();
+        if (hasShortLength ? length == 0xFFFF : length == 0)
         {
             return null;
         }
@@ -318,6 +299,10 @@ internal sealed class TdsWriter
         this.UInt(1);
     }
 
+    /// <summary>Tells whether a column of <paramref name="type"/> is sent as nvarchar(max) or varbinary(max).</summary>
+    private static bool IsPlp(Type type) =>
+        type != typeof(Guid) && Type.GetTypeCode(type) is not (TypeCode.Int16 or TypeCode.Int32 or TypeCode.Int64 or TypeCode.Boolean or TypeCode.Double or TypeCode.Single or TypeCode.Decimal or TypeCode.DateTime);
+
     /// <summary>Writes the column metadata of a result set, every column nullable.</summary>
     public void ColumnMetadata(IReadOnlyList<(string Name, Type Type)> columns)
     {
@@ -367,7 +352,7 @@ internal sealed class TdsWriter
         {
             object? value = values[i] is DBNull ? null : values[i];
             Type type = columns[i].Type;
-            if (type == typeof(byte[]) || (Type.GetTypeCode(type) is TypeCode.String or TypeCode.Object && type != typeof(Guid)))
+            if (IsPlp(type))
             {
                 this.Plp(value is null ? null : value as byte[] ?? Encoding.Unicode.GetBytes(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)!));
                 continue;
