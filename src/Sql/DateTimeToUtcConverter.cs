@@ -22,7 +22,7 @@ namespace FendaVia.Em2s.TimeSeries.Sql
         /// database providers.
         /// </param>
         public DateTimeToUtcConverter(ConverterMappingHints? mappingHints = null)
-            : base(convertedDate => convertedDate,
+            : base(convertedDate => convertedDate.Kind == DateTimeKind.Local ? convertedDate.ToUniversalTime() : convertedDate,
                 providedDate => DateTime.SpecifyKind(providedDate, DateTimeKind.Utc), 
                 mappingHints)
         {                

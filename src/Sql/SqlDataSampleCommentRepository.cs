@@ -253,12 +253,15 @@ public sealed class SqlDataSamplesCommentRepository
 				.ConfigureAwait(false);
 
 			// The first save is needed so the identity column assigns the comment Id used by the
-			// link rows below.
+			// link rows below. Both saves share one transaction, so a comment is never left
+			// without its links.
+			using var transaction = await context.Database.BeginTransactionAsync(cancellationToken)
+				.ConfigureAwait(false);
 			await context.SaveChangesAsync(cancellationToken)
 				   .ConfigureAwait(false);
 
 			// The Time setter rejects non-UTC or millisecond-bearing times, which throws during
-			// AddRangeAsync after the comment row is already saved.
+			// AddRangeAsync and rolls the saved comment row back.
 			var comments = commentCreationPersistance.Times.Select(t => new TimeSeriesInstanceDataSampleCommentDatabase
 			{
 				Time = t,
@@ -269,6 +272,8 @@ public sealed class SqlDataSamplesCommentRepository
 			await context.DataSamplesComments.AddRangeAsync(comments, cancellationToken).ConfigureAwait(false);
 
 			await context.SaveChangesAsync(cancellationToken)
+				.ConfigureAwait(false);
+			await transaction.CommitAsync(cancellationToken)
 				.ConfigureAwait(false);
 
 			// Returns the identity value assigned by the database at the first save.

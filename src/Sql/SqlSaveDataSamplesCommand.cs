@@ -48,12 +48,14 @@ internal sealed class SqlSaveDataSamplesCommand : IDisposable
         {
             CheckObjectState();
             command!.Transaction = value;
-            // Assigning null throws here, because the connection is read from the transaction
-            // before any null check.
-            command.Connection = value!.Connection;
-            // The command timeout is set from the connection timeout each time a transaction is
-            // assigned.
-            command.CommandTimeout = value.Connection!.ConnectionTimeout;
+            // Assigning null detaches the command from its transaction and keeps its connection.
+            if (value != null)
+            {
+                command.Connection = value.Connection;
+                // The command timeout is set from the connection timeout each time a transaction
+                // is assigned.
+                command.CommandTimeout = value.Connection!.ConnectionTimeout;
+            }
         }
     }
 

@@ -91,12 +91,21 @@ namespace FendaVia.Em2s.TimeSeries.Sql
                 return await dataContainerInstances.GetAsync(timeSeriesId, cancellationToken).ConfigureAwait(false);
             }
 
-            // Concurrent first calls for the same container can each load it. TryAdd keeps the
-            // first task added and drops the rest, and a load that throws is never cached.
-            var timeSeriesInstancesContain = CreateTimeSeriesInstancesAsync(dataContainer, cancellationToken);
-            var instance = await (await timeSeriesInstancesContain.ConfigureAwait(false)).GetAsync(timeSeriesId, cancellationToken).ConfigureAwait(false);
-            dataContainerTimeSeriesInstances.TryAdd(dataContainer.Id, timeSeriesInstancesContain);
-            return instance;
+            // Concurrent first calls for the same container share the load that GetOrAdd keeps, and
+            // a load that throws is removed, so that the next call loads the container again.
+            var timeSeriesInstancesContain = dataContainerTimeSeriesInstances.GetOrAdd(dataContainer.Id, _ => CreateTimeSeriesInstancesAsync(dataContainer, cancellationToken));
+            DataContainerTimeSeriesInstances timeSeriesInstances;
+            try
+            {
+                timeSeriesInstances = await timeSeriesInstancesContain.ConfigureAwait(false);
+            }
+            catch
+            {
+                dataContainerTimeSeriesInstances.TryRemove(new KeyValuePair<int, Task<DataContainerTimeSeriesInstances>>(dataContainer.Id, timeSeriesInstancesContain));
+                throw;
+            }
+
+            return await timeSeriesInstances.GetAsync(timeSeriesId, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -118,9 +127,15 @@ namespace FendaVia.Em2s.TimeSeries.Sql
         {
             ValidationHelper.IsNotNull(dataContainer, nameof(dataContainer));
             ValidationHelper.IsNotNull(instances, nameof(instances));
-            // Only the given ids are queried. An empty sequence gives an empty list, which removes
-            // the id filter and loads every instance in the container.
-            var timeSeriesInstances = await QueryTimeSeriesInstancesAsync(dataContainer, instances.Select(instance => instance.Id).ToArray(), cancellationToken).ConfigureAwait(false);
+            // Only the given ids are queried. An empty list would remove the id filter and load
+            // every instance in the container, so an empty sequence refreshes nothing.
+            var instanceIds = instances.Select(instance => instance.Id).ToArray();
+            if (instanceIds.Length == 0)
+            {
+                return;
+            }
+
+            var timeSeriesInstances = await QueryTimeSeriesInstancesAsync(dataContainer, instanceIds, cancellationToken).ConfigureAwait(false);
 
             foreach (var instanceInfo in timeSeriesInstances)
             {
@@ -194,7 +209,7 @@ namespace FendaVia.Em2s.TimeSeries.Sql
                     timeSeriesInstances.Select(instance => new KeyValuePair<Guid, Lazy<Task<SqlTimeSeriesInstance>>>(instance.Key, new Lazy<Task<SqlTimeSeriesInstance>>(() => Task.FromResult(instance.Value)))));
             }
 
-            public Task<SqlTimeSeriesInstance> GetAsync(Guid timeSeriesId, CancellationToken cancellationToken)
+            public async Task<SqlTimeSeriesInstance> GetAsync(Guid timeSeriesId, CancellationToken cancellationToken)
             {
                 ValidationHelper.IsValidId(timeSeriesId, nameof(timeSeriesId));
 
@@ -204,8 +219,17 @@ namespace FendaVia.Em2s.TimeSeries.Sql
                 var instanceTask = timeSeriesInstances.
                     GetOrAdd(timeSeriesId, id => new Lazy<Task<SqlTimeSeriesInstance>>(() => CreateAsync(id, cancellationToken)));
 
-                // A failed or cancelled insert stays cached as a faulted task for this id.
-                return instanceTask.Value;
+                // A failed or cancelled insert is removed, so that the next caller for this id
+                // inserts it again.
+                try
+                {
+                    return await instanceTask.Value.ConfigureAwait(false);
+                }
+                catch
+                {
+                    timeSeriesInstances.TryRemove(new KeyValuePair<Guid, Lazy<Task<SqlTimeSeriesInstance>>>(timeSeriesId, instanceTask));
+                    throw;
+                }
             }
 
             private async Task<SqlTimeSeriesInstance> CreateAsync(Guid timeSeriesId, CancellationToken cancellationToken)

@@ -206,6 +206,13 @@ internal static class TSqlTranslator
             return null;
         }
 
+        // The savepoint that EF Core sets before a save inside a transaction of the caller's.
+        if (tokens.Count == 3 && tokens[1].Is("TRANSACTION") && (tokens[0].Is("SAVE") || tokens[0].Is("ROLLBACK")))
+        {
+            string savepoint = "\"" + tokens[2].Text.ToLowerInvariant() + "\"";
+            return new PgStatement((tokens[0].Is("SAVE") ? "SAVEPOINT " : "ROLLBACK TO SAVEPOINT ") + savepoint, Array.Empty<string>());
+        }
+
         RemoveNoLock(tokens);
         if (tokens[0].Is("DELETE") && tokens.Count > 1 && tokens[1].Is("TOP"))
         {

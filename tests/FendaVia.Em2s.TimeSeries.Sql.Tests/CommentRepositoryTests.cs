@@ -70,6 +70,30 @@ public sealed class CommentRepositoryTests(DatabaseFixture database)
     }
 
     [Fact]
+    public async Task UpdateAsync_OfALocalTime_StoresItsUtcInstant()
+    {
+        SqlDataSamplesCommentRepository repository = this.NewRepository();
+        TimeSeriesDataContainer container = await NewContainerAsync(database);
+        var series = Series<double>.New();
+        int id = await repository.CreateAsync(container, series, new Creation("note", "draft", [At(1)]));
+        string? zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Etc/GMT-2");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            await repository.UpdateAsync(new Comment(id, "alarm", "final", "editor", At(200).ToLocalTime()));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+
+        IDataSamplesCommentPersistence comment = (await repository.FindAsync(container, series, new DataSamplesCommentCriteria { Id = id })).Single().Comments.Single();
+        Assert.Equal(At(200), comment.UpdatedDateTime);
+    }
+
+    [Fact]
     public async Task UpdateAsync_OfAnUnknownId_Throws()
     {
         var exception = await Assert.ThrowsAsync<DataSamplesCommentNotFoundException>(() => this.NewRepository().UpdateAsync(new Comment(876543, "t", "m", "u", At(0))));

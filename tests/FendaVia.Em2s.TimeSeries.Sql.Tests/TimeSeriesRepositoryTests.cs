@@ -238,6 +238,46 @@ public sealed class DoubleTimeSeriesRepositoryTests(DatabaseFixture database) : 
             }));
 
     protected override double Value(int number) => number + 0.5;
+
+    [Fact]
+    public async Task ConcurrentFirstCalls_ShareOneContainerCache()
+    {
+        ITimeSeriesRepository<double> repository = this.NewRepository();
+        TimeSeriesDataContainer container = await NewContainerAsync(this.Database);
+        var first = Series<double>.New();
+        var second = Series<double>.New();
+
+        await Task.WhenAll(
+            repository.SavePropertiesAsync(container, first, new Properties(At(30), null)),
+            repository.SavePropertiesAsync(container, second, new Properties(At(30), null)));
+
+        Assert.Equal(At(30), (await repository.GetPropertiesAsync(container, first)).LastComputeTime);
+        Assert.Equal(At(30), (await repository.GetPropertiesAsync(container, second)).LastComputeTime);
+    }
+
+    [Fact]
+    public async Task CancelledFirstCallForASeries_IsNotCached()
+    {
+        ITimeSeriesRepository<double> repository = this.NewRepository();
+        TimeSeriesDataContainer container = await NewContainerAsync(this.Database);
+        var series = Series<double>.New();
+        await repository.GetPropertiesAsync(container, Series<double>.New());
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => repository.GetPropertiesAsync(container, series, new CancellationToken(true)));
+        await repository.SavePropertiesAsync(container, series, new Properties(At(30), null));
+
+        Assert.Equal(At(30), (await this.NewRepository().GetPropertiesAsync(container, series)).LastComputeTime);
+    }
+
+    [Fact]
+    public async Task RefreshAsync_OfNoInstance_DoesNothing()
+    {
+        TimeSeriesDataContainer container = await NewContainerAsync(this.Database);
+        await this.NewRepository().GetPropertiesAsync(container, Series<double>.New());
+        var instances = new SqlTimeSeriesInstanceRepository(Microsoft.Data.SqlClient.SqlClientFactory.Instance, SqlDataSampleTableSetDescription.Double.DataSamples, this.Database.ConnectionString);
+
+        await instances.RefreshAsync(container, [], CancellationToken.None);
+    }
 }
 
 [Collection(DatabaseCollection.Name)]
