@@ -12,7 +12,7 @@ internal sealed class SqlSaveDataSamplesCommand : IDisposable
     /// <summary>
     /// Query used to read saved data samples.
     /// </summary>
-    private static readonly IntervalTimeSeriesQuery fakeQuery = new(DateTimeHelper.UtcMinValueInSeconds, DateTimeHelper.UtcMaxValueInSeconds)
+    private static readonly IntervalTimeSeriesQuery savedDataSamplesQuery = new(DateTimeHelper.UtcMinValueInSeconds, DateTimeHelper.UtcMaxValueInSeconds)
     {
         IncludeTags = true,
         IncludeRecordByStatus = true
@@ -109,7 +109,7 @@ internal sealed class SqlSaveDataSamplesCommand : IDisposable
                 {
                     // The wide query makes the reader expect tag and status columns for every
                     // returned row.
-                    readerResult = await this.table.ReadDataSampleAsync(reader, valueConverter, fakeQuery, cancellationToken).ConfigureAwait(false);
+                    readerResult = await this.table.ReadDataSampleAsync(reader, valueConverter, savedDataSamplesQuery, cancellationToken).ConfigureAwait(false);
                     savedDataSamples.Add(readerResult.DataSample);
                 }
                 while (readerResult.HasMoreRows);

@@ -93,15 +93,15 @@ namespace FendaVia.Em2s.TimeSeries.Sql
 
             // Concurrent first calls for the same container share the load that GetOrAdd keeps, and
             // a load that throws is removed, so that the next call loads the container again.
-            var timeSeriesInstancesContain = dataContainerTimeSeriesInstances.GetOrAdd(dataContainer.Id, _ => CreateTimeSeriesInstancesAsync(dataContainer, cancellationToken));
+            var timeSeriesInstancesTask = dataContainerTimeSeriesInstances.GetOrAdd(dataContainer.Id, _ => CreateTimeSeriesInstancesAsync(dataContainer, cancellationToken));
             DataContainerTimeSeriesInstances timeSeriesInstances;
             try
             {
-                timeSeriesInstances = await timeSeriesInstancesContain.ConfigureAwait(false);
+                timeSeriesInstances = await timeSeriesInstancesTask.ConfigureAwait(false);
             }
             catch
             {
-                dataContainerTimeSeriesInstances.TryRemove(new KeyValuePair<int, Task<DataContainerTimeSeriesInstances>>(dataContainer.Id, timeSeriesInstancesContain));
+                dataContainerTimeSeriesInstances.TryRemove(new KeyValuePair<int, Task<DataContainerTimeSeriesInstances>>(dataContainer.Id, timeSeriesInstancesTask));
                 throw;
             }
 

@@ -104,7 +104,7 @@ namespace FendaVia.Em2s.TimeSeries.Sql
 
         private IPerformanceCounter intervalQueriesAverageTime;
 
-        private IPerformanceCounter intervalPerSecondQueriesAverageTime;
+        private IPerformanceCounter intervalQueriesAverageTimePerSecond;
 
         private IPerformanceCounter savingQueriesCount;
 
@@ -164,7 +164,7 @@ namespace FendaVia.Em2s.TimeSeries.Sql
 
             // Pairs the interval timer with its own base; pairing it with another kind's base
             // would give averages over the wrong operation count.
-            this.intervalPerSecondQueriesAverageTime =
+            this.intervalQueriesAverageTimePerSecond =
                 new AveragePerformanceCounter(
                     this.intervalQueriesAverageTime,
                     this.intervalQueriesAverageBase);
@@ -286,7 +286,7 @@ namespace FendaVia.Em2s.TimeSeries.Sql
             {
                 this.CheckObjectState();
 
-                return this.intervalPerSecondQueriesAverageTime;
+                return this.intervalQueriesAverageTimePerSecond;
             }
         }
 
@@ -369,10 +369,10 @@ namespace FendaVia.Em2s.TimeSeries.Sql
                     this.intervalQueriesAverageTime = null;
                 }
 
-                if (this.intervalPerSecondQueriesAverageTime != null)
+                if (this.intervalQueriesAverageTimePerSecond != null)
                 {
-                    this.intervalPerSecondQueriesAverageTime.Dispose();
-                    this.intervalPerSecondQueriesAverageTime = null;
+                    this.intervalQueriesAverageTimePerSecond.Dispose();
+                    this.intervalQueriesAverageTimePerSecond = null;
                 }
 
                 if (this.savingQueriesCount != null)
