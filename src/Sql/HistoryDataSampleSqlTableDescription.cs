@@ -170,7 +170,7 @@ namespace FendaVia.Em2s.TimeSeries.Sql
             // without null checks, so they must be non-null in the row.
             builder.WithStatus(DataSampleStatus.FromPriority(reader.GetByte(StatusColumnIndex)))
                 .WithUpdatedTime(updatedTimestampUtc)
-                .WithQuality((DataSampleQuality)Enum.ToObject(typeof(DataSampleQuality), reader.GetByte(QualityColumnIndex)))
+                .WithQuality((DataSampleQuality)reader.GetByte(QualityColumnIndex))
                 .WithIgnoredState(!reader.IsDBNull(IsIgnoredColumnIndex) && reader.GetBoolean(IsIgnoredColumnIndex))
                 .WithValidity(reader.GetBoolean(IsValidColumnIndex));
 

@@ -90,13 +90,13 @@ internal class SqlDataSampleTableDescription : SqlDataSampleTableDescriptionBase
         // set sample state
         dataSample.WithStatus(DataSampleStatus.FromPriority(reader.GetByte(SelectQueryColumns.StatusIndex)));
         dataSample.WithUpdatedTime(updatedTime);
-        dataSample.WithQuality((DataSampleQuality)Enum.ToObject(typeof(DataSampleQuality), reader.GetByte(SelectQueryColumns.QualityIndex)));
+        dataSample.WithQuality((DataSampleQuality)reader.GetByte(SelectQueryColumns.QualityIndex));
         // A null ignored flag counts as not ignored; the validity flag below must never be null.
         dataSample.WithIgnoredState(!reader.IsDBNull(SelectQueryColumns.IsIgnoredIndex) ? reader.GetBoolean(SelectQueryColumns.IsIgnoredIndex) : false);
         dataSample.WithValidity(reader.GetBoolean(SelectQueryColumns.IsValidIndex));
 
         // read sample tags
-        int offset = (int)SelectQueryColumns.IsValidIndex;
+        int offset = SelectQueryColumns.IsValidIndex;
         if (query.IncludeTags)
         {
             ReadTags(reader, ++offset, dataSample.Tags);
@@ -133,7 +133,7 @@ internal class SqlDataSampleTableDescription : SqlDataSampleTableDescriptionBase
 
                     // set record state
                     record.WithUpdatedTime(DateTime.SpecifyKind(reader.GetDateTime(offset), DateTimeKind.Utc));
-                    record.WithQuality((DataSampleQuality)Enum.ToObject(typeof(DataSampleQuality), reader.GetByte(offset + 3)));
+                    record.WithQuality((DataSampleQuality)reader.GetByte(offset + 3));
                     record.WithIgnoredState(reader.GetBoolean(offset + 4));
                     record.WithValidity(reader.GetBoolean(offset + 5));
 

@@ -99,7 +99,7 @@ internal sealed class SqlSaveDataSamplesCommand : IDisposable
         dataSamplesParameter.Value = records;
 
         List<DataSample<TValue>> savedDataSamples = new(records.Count);
-        using (DbDataReader reader = await this.command!.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
+        using (DbDataReader reader = await this.command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
         {
             // No rows, as when saved samples are not returned, gives an empty list.
             if (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))

@@ -232,9 +232,7 @@ internal sealed class SqlTimeSeriesForecastDataRepository<TValue> : ITimeSeriesF
                     // several, each record supplies its own id to FromRecord.
                     if (timeSeries.Count == 1)
                     {
-                        var item = timeSeriesIds.ElementAt(0);
-
-                        timeSeriesId = item.Key;
+                        timeSeriesId = timeSeriesIds.ElementAt(0).Key;
                     }
 
                     // The query may return several result sets, so every set is read until
