@@ -212,9 +212,7 @@ internal class SqlDataSampleTableDescription : SqlDataSampleTableDescriptionBase
             ValidationHelper.IsTrue<InvalidOperationException>(reader.HasRows, nameof(reader.HasRows));
             ValidationHelper.IsNotNull(query, nameof(query));
 
-            SqlDataSampleReaderResult<TValue> result = await this.table.ReadDataSampleAsync(reader, valueConverter, query, cancellationToken).ConfigureAwait(false);
-
-            return result;
+            return await this.table.ReadDataSampleAsync(reader, valueConverter, query, cancellationToken).ConfigureAwait(false);
         }
     }
 

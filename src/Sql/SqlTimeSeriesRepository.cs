@@ -466,9 +466,8 @@ namespace FendaVia.Em2s.TimeSeries.Sql
             ValidationHelper.IsNotNull(dataContainer, nameof(dataContainer));
             ValidationHelper.IsNotNull(timeSeries, nameof(timeSeries));
 
-            SqlTimeSeriesInstance timeSeriesInstance = await instanceRepository.GetAsync(dataContainer, timeSeries.Id, cancellationToken)
+            return await instanceRepository.GetAsync(dataContainer, timeSeries.Id, cancellationToken)
                 .ConfigureAwait(false);
-            return timeSeriesInstance;
         }
 
         public void Dispose()
@@ -497,7 +496,7 @@ namespace FendaVia.Em2s.TimeSeries.Sql
             SqlTimeSeriesInstance timeSeriesInstance = await instanceRepository.GetAsync(dataContainer, timeSeries.Id, cancellationToken)
                 .ConfigureAwait(false);
 
-            using (SqlTimeSeriesQuery sqlQuery = SqlSelectInstantTimeSeriesQueryBuilder.Build(SqlTimeSeriesRepository<TValue>.provider, tables, query, timeSeriesInstance.Id))
+            using (SqlTimeSeriesQuery sqlQuery = SqlSelectInstantTimeSeriesQueryBuilder.Build(provider, tables, query, timeSeriesInstance.Id))
             {
                 return await GetDataSamplesAsync(timeSeries, sqlQuery, query, cancellationToken)
                     .ConfigureAwait(false);
@@ -509,7 +508,7 @@ namespace FendaVia.Em2s.TimeSeries.Sql
             SqlTimeSeriesInstance timeSeriesInstance = await instanceRepository.GetAsync(dataContainer, timeSeries.Id, cancellationToken)
                 .ConfigureAwait(false);
 
-            using (SqlTimeSeriesQuery sqlQuery = SqlSelectIntervalTimeSeriesQueryBuilder.Build(SqlTimeSeriesRepository<TValue>.provider, tables, query, timeSeriesInstance.Id))
+            using (SqlTimeSeriesQuery sqlQuery = SqlSelectIntervalTimeSeriesQueryBuilder.Build(provider, tables, query, timeSeriesInstance.Id))
             {
                 return await GetDataSamplesAsync(timeSeries, sqlQuery, query, cancellationToken)
                     .ConfigureAwait(false);
@@ -560,14 +559,12 @@ namespace FendaVia.Em2s.TimeSeries.Sql
         {
             using (DbConnection connection = provider.CreateConnection())
             {
-                int deletedDataSamplesCount = 0;
-
                 connection.ConnectionString = options.Value.ConnectionString;
 
                 await connection.OpenAsync(cancellationToken)
                     .ConfigureAwait(false);
 
-                deletedDataSamplesCount += await DeleteDataSamplesAsync(connection, tables.DataSamples, timeSeries, cancellationToken)
+                int deletedDataSamplesCount = await DeleteDataSamplesAsync(connection, tables.DataSamples, timeSeries, cancellationToken)
                     .ConfigureAwait(false);
 
                 return new DeletedTimeSeriesDataSamplesResult(timeSeries.TimeSeries, deletedDataSamplesCount);
