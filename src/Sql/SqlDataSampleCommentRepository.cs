@@ -187,9 +187,6 @@ public sealed class SqlDataSamplesCommentRepository
 	{
 		ValidationHelper.IsNotNull(options, nameof(options));
 
-		// The instance lookup always uses the Double table set, whatever the value type of the
-		// series being commented.
-		SqlDataSampleTableSetDescription dataSampleTableSetDescription = SqlDataSampleTableSetDescription.Double;
 		this.options = options;
 
 		if (String.IsNullOrWhiteSpace(this.options.Value.ConnectionString))
@@ -200,9 +197,11 @@ public sealed class SqlDataSamplesCommentRepository
 					this.GetType().Name));
 		}
 
+		// The instance lookup always uses the Double table set, whatever the value type of the
+		// series being commented.
 		this.instanceRepository = new SqlTimeSeriesInstanceRepository(
 			SqlClientFactory.Instance,
-			dataSampleTableSetDescription.DataSamples,
+			SqlDataSampleTableSetDescription.Double.DataSamples,
 			options.Value.ConnectionString);
 
 		// Runs after the connection string check so the version check never sees an empty string.
