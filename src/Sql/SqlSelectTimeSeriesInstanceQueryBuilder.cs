@@ -135,7 +135,7 @@ namespace FendaVia.Em2s.TimeSeries.Sql
 
             // The last column has no separator after it, so a column added after this one must add
             // a separator first.
-            commandBuilder.WriteColumn(SqlTimeSeriesInstanceDescription.Instance.LockTime, SqlTimeSeriesInstanceDescription.Instance.Name);
+            commandBuilder.WriteColumn(SqlTimeSeriesInstanceDescription.Instance.LockTimeColumn, SqlTimeSeriesInstanceDescription.Instance.Name);
             commandBuilder.WriteLine();
 
             commandBuilder.Unindent();

@@ -45,7 +45,7 @@ namespace FendaVia.Em2s.TimeSeries.Sql
         /// <summary>
         /// Gets the name of the lock time column.
         /// </summary>
-        public string LockTime => "LockTime";
+        public string LockTimeColumn => "LockTime";
 
         /// <summary>
         /// Gets the name of the column containing the time of the earliest time series data sample.

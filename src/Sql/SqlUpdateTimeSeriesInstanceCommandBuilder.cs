@@ -55,7 +55,7 @@ namespace FendaVia.Em2s.TimeSeries.Sql
 
             this.commandBuilder.Values.Add(
                 new SqlColumnValue(
-                    SqlTimeSeriesInstanceDescription.Instance.LockTime,
+                    SqlTimeSeriesInstanceDescription.Instance.LockTimeColumn,
                     System.Data.DbType.DateTime2,
                     properties.LockTime));
 
