@@ -9,7 +9,7 @@ namespace FendaVia.Em2s.TimeSeries.Sql;
 /// </summary>
 internal static class HistorySqlTimeSeriesQueryBuilderHelper
 {
-    private const string ArrivalTimeTimeParameter = "ArrivalTime";
+    private const string ArrivalTimeParameter = "ArrivalTime";
     private const string InstanceIdParameter = "InstanceId";
     private const string StatusParameterFormat = "Status{0}";
     private const string IsValidParameter = "IsValid";
@@ -201,7 +201,7 @@ internal static class HistorySqlTimeSeriesQueryBuilderHelper
         // Corrections recorded after the arrival time are left out, so a read shows the history as
         // it was known at that moment.
         commandBuilder.WriteOperator("<=");
-        commandBuilder.WriteParameter(ArrivalTimeTimeParameter, DbType.DateTime2, arrivalTime);
+        commandBuilder.WriteParameter(ArrivalTimeParameter, DbType.DateTime2, arrivalTime);
         commandBuilder.WriteLine();
         commandBuilder.WriteKeyword("AND");
         commandBuilder.WriteColumn(table.InstanceIdColumnName, table.Name);
